@@ -55,8 +55,8 @@ namespace KNmPro23BD.Tests
             this.host = AppServer.AppServer.Open(this.port, "KNmPro23");
         }
 
-        // A provider name of this test alone, since providers are shared by the server's process.
-        private static string NewProvider()
+        // A name of this test alone, since providers and counts are shared by the server's process.
+        private static string NewName()
         {
             return "P" + Guid.NewGuid().ToString("N");
         }
@@ -78,7 +78,7 @@ namespace KNmPro23BD.Tests
         public void ApplyUpdatesStoresRecordsThatGetRecordsReturns()
         {
             Login();
-            string provider = NewProvider();
+            string provider = NewName();
             int errors;
             object owner = null;
             Assert.Equal(DBNull.Value, this.client.AS_ApplyUpdates(provider, "a1\nb2", 0, out errors, ref owner));
@@ -102,7 +102,7 @@ namespace KNmPro23BD.Tests
         public void ProviderCallsReachTheStoredRecords()
         {
             Login();
-            string provider = NewProvider();
+            string provider = NewName();
             int errors;
             object owner = null;
             this.client.AS_ApplyUpdates(provider, "a1\nb2", 0, out errors, ref owner);
@@ -139,7 +139,7 @@ namespace KNmPro23BD.Tests
             var log = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(log);
-            string program = NewProvider();
+            string program = NewName();
             try
             {
                 this.client.ActualizarSalidas(program);
@@ -193,7 +193,7 @@ namespace KNmPro23BD.Tests
         public void RetryingCallsReconnectAndReplayTheLogin()
         {
             Login();
-            string provider = NewProvider();
+            string provider = NewName();
             int errors;
             object owner = null;
             object dataOut;

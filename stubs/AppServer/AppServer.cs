@@ -181,9 +181,10 @@ namespace AppServer
         {
             Log("AS_RowRequest", ProviderName, Row, RequestType);
             Check();
+            string row = Text(Row);
             lock (sync)
             {
-                return Provider(ProviderName).Contains(Text(Row)) ? Text(Row) : null;
+                return Provider(ProviderName).Contains(row) ? row : null;
             }
         }
 
