@@ -70,8 +70,14 @@ namespace KNmPro23BD
             this.g_valueA = valueA;
             this.g_valueB = valueB;
 
-            // set connection and get channel
+            // set connection and get channel, then release the channel it replaces. Abort, not
+            // Close: after a failure that channel may be faulted, and Close throws on it.
+            ServiceReference.IKNmPro23WCF previous = this.com;
             this.com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPro23WCF>(valueA, valueB).Channel;
+            if (previous != null)
+            {
+                ((System.ServiceModel.IClientChannel)previous).Abort();
+            }
         }
 
         /// <summary>
