@@ -449,7 +449,7 @@ namespace KNmPro23BD
         {
             try
             {
-                return (this.com.BuscarFechaServidor());
+                return this.com.BuscarFechaServidor();
             }
             catch (System.ServiceModel.FaultException x)
             {
@@ -535,8 +535,7 @@ namespace KNmPro23BD
             try
             {
                 object[] localpDataIN = (object[])pDataIN;
-                int result = this.com.GenerarRMT(localpDataIN);
-                return result;
+                return this.com.GenerarRMT(localpDataIN);
             }
             catch (System.ServiceModel.FaultException x)
             {
@@ -635,8 +634,7 @@ namespace KNmPro23BD
 
             try
             {
-                object[] localpDataIn;
-                localpDataIn = (object[])pDataIn;
+                object[] localpDataIn = (object[])pDataIn;
                 object[] localpDataOut;
                 int result = this.com.Procesar(localpDataIn, out localpDataOut, out pStError);
                 pDataOut = localpDataOut;
